@@ -1,46 +1,11 @@
-using System;
 using System.IO;
 using System.Text;
-using System.Windows.Forms;
 using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Add_Reg_Key.Tests
 {
-    /// <summary>
-    /// Each test runs in a new temporary current folder, the folder AddRegistry searches, with the
-    /// device list of the setupapi.dll stand-in named by SETUPAPI_PORTS.
-    /// </summary>
-    public class DetectionTests : IDisposable
+    public class DetectionTests : TempFolder
     {
-        private string oldDirectory = Directory.GetCurrentDirectory();
-        protected string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-
-        public DetectionTests()
-        {
-            Directory.CreateDirectory(folder);
-            Directory.SetCurrentDirectory(folder);
-        }
-
-        public virtual void Dispose()
-        {
-            Environment.SetEnvironmentVariable("SETUPAPI_PORTS", null);
-            Directory.SetCurrentDirectory(oldDirectory);
-            Directory.Delete(folder, true);
-        }
-
-        protected void Ports(params string[] names)
-        {
-            File.WriteAllLines("ports.txt", names);
-            Environment.SetEnvironmentVariable("SETUPAPI_PORTS", Path.Combine(folder, "ports.txt"));
-        }
-
-        protected static string Box(Form form, string name)
-        {
-            return form.Controls[name].Text;
-        }
-
         [Fact]
         public void StartOpensTheWindowWithPortFileAndDevice()
         {

@@ -1,0 +1,2 @@
+@echo off
+echo Programming P174V120.hex through COM2
