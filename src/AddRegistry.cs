@@ -144,12 +144,10 @@ namespace Add_Reg_Key
                     {
                         comName = ""; //Clear the string just set it
 
-                        // Copies the four characters starting at index 17, the fixed length of the
-                        // "USB Serial Port (" prefix. For "USB Serial Port (COM3)" this gives
-                        // "COM3". A two-digit port such as COM12 would come out as "COM1", and a
-                        // name shorter than 21 characters throws.
-                        for (int i = 0; i < 4; i++)
-                            comName += fullName[i + 17];
+                        // Takes the whole name inside the brackets, from index 17, the fixed length
+                        // of the "USB Serial Port (" prefix: "COM3" or "COM12". A name shorter than
+                        // 17 characters throws.
+                        comName += fullName.Substring(17).Split(')')[0];
 
                         // The port name is written into a batch file, so any name holding a
                         // command-line metacharacter is refused and left as "Not Detected".
@@ -219,10 +217,8 @@ namespace Add_Reg_Key
             //Get a handle to the array of devices and return -3 on any errors
             DeviceInfoSet = SetupDiGetClassDevsA(ref Guids[0], 0, System.IntPtr.Zero, DIGCF_PRESENT);
 
-            // The -3 return needs both an invalid handle and a false result from the class GUID
-            // lookup. If the lookup succeeded, an invalid handle is passed on to
-            // SetupDiEnumDeviceInfo.
-            if (DeviceInfoSet.ToInt32() == -1 && !result)
+            // An invalid handle means the device set could not be opened.
+            if (DeviceInfoSet.ToInt32() == -1)
             {
                 DeviceName = new System.Text.StringBuilder("");
                 return -3;

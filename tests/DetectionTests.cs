@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 using Xunit;
@@ -34,12 +35,12 @@ namespace Add_Reg_Key.Tests
         }
 
         [Fact]
-        public void UsbPortIsFoundPastABlankNameAndAnotherPort()
+        public void TwoDigitUsbPortIsFoundPastABlankNameAndAnotherPort()
         {
-            Ports("", "Communications Port (COM1)", "USB Serial Port (COM4)");
+            Ports("", "Communications Port (COM1)", "USB Serial Port (COM12)");
 
             using (AddRegistry form = new AddRegistry())
-                Assert.Equal("COM4", Box(form, "textBoxPort"));
+                Assert.Equal("COM12", Box(form, "textBoxPort"));
         }
 
         [Fact]
@@ -47,6 +48,16 @@ namespace Add_Reg_Key.Tests
         {
             Ports("Communications Port (COM1)");
 
+            using (AddRegistry form = new AddRegistry())
+                Assert.Equal("Not Detected", Box(form, "textBoxPort"));
+        }
+
+        [Fact]
+        public void UnreadableDeviceListGivesMinusThreeAndNoPort()
+        {
+            Environment.SetEnvironmentVariable("SETUPAPI_PORTS", Path.Combine(folder, "missing.txt"));
+
+            Assert.Equal(-3, AddRegistry.EnumerateDevices(0, "Ports", new StringBuilder()));
             using (AddRegistry form = new AddRegistry())
                 Assert.Equal("Not Detected", Box(form, "textBoxPort"));
         }
