@@ -51,13 +51,6 @@ namespace Add_Reg_Key.Tests
             }
         }
 
-        private AddRegistry Start()
-        {
-            AddRegistry form = new AddRegistry();
-            form.Show();
-            return form;
-        }
-
         [Fact]
         public void ProgramSetsTheFlagAndWritesTheBatchFile()
         {

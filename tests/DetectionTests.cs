@@ -13,9 +13,8 @@ namespace Add_Reg_Key.Tests
             File.WriteAllText("P174V130.hex", "");
             Ports("USB Serial Port (COM3)");
 
-            using (AddRegistry form = new AddRegistry())
+            using (AddRegistry form = Start())
             {
-                form.Show();
                 Assert.True(form.Visible);
                 Assert.Equal("Console Programmer", form.Text);
                 Assert.Equal("COM3", Box(form, "textBoxPort"));

@@ -35,6 +35,14 @@ namespace Add_Reg_Key.Tests
             Environment.SetEnvironmentVariable("SETUPAPI_PORTS", Path.Combine(folder, "ports.txt"));
         }
 
+        // Opens the window as Main does.
+        protected static AddRegistry Start()
+        {
+            AddRegistry form = new AddRegistry();
+            form.Show();
+            return form;
+        }
+
         protected static string Box(Form form, string name)
         {
             return form.Controls[name].Text;
