@@ -218,7 +218,7 @@ namespace Add_Reg_Key
             DeviceInfoSet = SetupDiGetClassDevsA(ref Guids[0], 0, System.IntPtr.Zero, DIGCF_PRESENT);
 
             // An invalid handle means the device set could not be opened.
-            if (DeviceInfoSet.ToInt32() == -1)
+            if (DeviceInfoSet.ToInt64() == -1)
             {
                 DeviceName = new System.Text.StringBuilder("");
                 return -3;
@@ -227,7 +227,9 @@ namespace Add_Reg_Key
 
             #region Enumerate Device Set and Find Device Info
             //Initialize SP_DEV_INFO_DATA structure
-            DeviceInfoData.cbSize = sizeof(int) * 7;
+            // cbSize, ClassGuid and DevInst take 24 bytes and Windows' Reserved is pointer-sized, so
+            // the size is 28 in a 32-bit process and 32 in a 64-bit one.
+            DeviceInfoData.cbSize = sizeof(int) * 6 + IntPtr.Size;
             DeviceInfoData.DevInst = 0;
             DeviceInfoData.ClassGuid = Guid.Empty;
             DeviceInfoData.Reserved = 0;

@@ -28,7 +28,7 @@ typedef struct
     uint32_t cbSize;
     GUID ClassGuid;
     uint32_t DevInst;
-    uint64_t Reserved;
+    uintptr_t Reserved;
 } SP_DEVINFO_DATA;
 
 typedef struct
@@ -108,7 +108,8 @@ int SetupDiEnumDeviceInfo(void *DeviceInfoSet, unsigned int MemberIndex, SP_DEVI
 {
     DEVICE_SET *set = FindSet(DeviceInfoSet);
 
-    if (set == NULL || MemberIndex >= set->count)
+    /* As in SetupAPI, cbSize must be this process's size of the structure: 28 or 32 bytes. */
+    if (set == NULL || MemberIndex >= set->count || DeviceInfoData->cbSize != sizeof(SP_DEVINFO_DATA))
         return 0;
 
     DeviceInfoData->ClassGuid = PortsGuid;
