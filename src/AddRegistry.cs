@@ -287,10 +287,11 @@ namespace Add_Reg_Key
                 return;
             }
 
-            // The registry flag is written before the batch file runs. A failure in either step
-            // only shows a message, and the script still starts.
+            // The registry flag is written before the batch file runs. A registry failure only
+            // shows a message; if the batch file can't be written, the script does not start.
             UpdateRegistry();
-            UpdateBatchFile();
+            if (!UpdateBatchFile())
+                return;
             MessageBox.Show("Do not exit this program until batch file is done", "Warning!");
             StartBatchFile();
         }
@@ -321,35 +322,37 @@ namespace Add_Reg_Key
             }
         }
 
-        private void UpdateBatchFile()
+        private bool UpdateBatchFile()
         {
             try
             {
                 // Draretra.bat is resolved against the current directory, the same folder
                 // GetHexFiles searches.
-                StreamReader reader = File.OpenText(batchFile);
-                StreamWriter tempWriter = fiTempBatchFile.CreateText();
-                string line = null;
-
-                while ((line = reader.ReadLine()) != null)
+                using (StreamReader reader = File.OpenText(batchFile))
+                using (StreamWriter tempWriter = fiTempBatchFile.CreateText())
                 {
-                    // Replaces "COM2" and "P174V120.hex" wherever they appear in the template
-                    // line, so other text holding those strings is changed too.
-                    line = line.Replace("COM2", comName);
-                    line = line.Replace("P174V120.hex", hexFileName);
-                    tempWriter.WriteLine(line);
-                }
+                    string line = null;
 
-                tempWriter.Close();
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        // Replaces "COM2" and "P174V120.hex" wherever they appear in the template
+                        // line, so other text holding those strings is changed too.
+                        line = line.Replace("COM2", comName);
+                        line = line.Replace("P174V120.hex", hexFileName);
+                        tempWriter.WriteLine(line);
+                    }
+
+                    tempWriter.Close();
+                }
             }
             catch
             {
-                // Any read or write failure gives this message. The reader is never closed, and
-                // the writer stays open if the exception came before Close.
+                // Any read or write failure gives this message, and both files are closed.
                 MessageBox.Show("File in use, close program and try again", "ERROR!!!");
-                return;
+                return false;
             }
 
+            return true;
         }
 
         private void StartBatchFile()

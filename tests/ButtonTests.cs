@@ -108,5 +108,17 @@ namespace Add_Reg_Key.Tests
             Assert.Equal(new[] { "Error: Registry Key Not Found", "Warning!" }, captions);
             Assert.True(File.Exists("TempDraretra.bat"));
         }
+
+        [Fact]
+        public void ProgramWithoutTemplateRunsNoBatchFile()
+        {
+            File.Delete("Draretra.bat");
+
+            // The launch would throw, as the batch file is missing.
+            using (AddRegistry form = Start())
+                Press(form, "btnProgram");
+
+            Assert.Equal(new[] { "ERROR!!!" }, captions);
+        }
     }
 }
