@@ -268,6 +268,7 @@ namespace Add_Reg_Key
             }
             #endregion
 
+            SetupDiDestroyDeviceInfoList(DeviceInfoSet);
             return 0;
         }//End EnumerateDevices Function
 
@@ -314,6 +315,7 @@ namespace Add_Reg_Key
                 // Needs write access to HKLM. The catch also covers a missing key, because
                 // OpenSubKey then returns null and SetValue throws.
                 x.SetValue("IgnoreHWSerNum04036001", new byte[] {0x01}, RegistryValueKind.Binary);
+                x.Close();
             }
             catch
             {
