@@ -83,7 +83,7 @@ namespace Add_Reg_Key
         {
             int fileCount = 0;
             string hexName = ""; // Name of Hex file
-            string hexFileNotFound = "Not Detected";
+            string foundHexName = "Not Detected";
 
             try
             {
@@ -98,11 +98,11 @@ namespace Add_Reg_Key
                     // Only names starting with "P174" that pass the batch check are accepted. When
                     // several match, the last one in GetFiles order is kept.
                     if (hexName.StartsWith("P174") && IsBatchSafe(hexName))
-                        hexFileNotFound = hexName;
+                        foundHexName = hexName;
                 }
 
-                textBoxHex.Text = hexFileNotFound;
-                hexFileName = hexFileNotFound;
+                textBoxHex.Text = foundHexName;
+                hexFileName = foundHexName;
             }
             catch
             {
@@ -307,15 +307,15 @@ namespace Add_Reg_Key
 
         private void UpdateRegistry()
         {
-            RegistryKey x = Registry.LocalMachine;
+            RegistryKey usbFlagsKey = Registry.LocalMachine;
 
             try
             {
-                x = x.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\UsbFlags", true);
+                usbFlagsKey = usbFlagsKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\UsbFlags", true);
                 // Needs write access to HKLM. The catch also covers a missing key, because
                 // OpenSubKey then returns null and SetValue throws.
-                x.SetValue("IgnoreHWSerNum04036001", new byte[] {0x01}, RegistryValueKind.Binary);
-                x.Close();
+                usbFlagsKey.SetValue("IgnoreHWSerNum04036001", new byte[] {0x01}, RegistryValueKind.Binary);
+                usbFlagsKey.Close();
             }
             catch
             {
