@@ -94,7 +94,7 @@ namespace Add_Reg_Key
 
                 for (int k = 0; k < fileCount; k++)
                 {
-                    hexName = fileInfo[k].Name.ToString();
+                    hexName = fileInfo[k].Name;
                     // Only names starting with "P174" that pass the batch check are accepted. When
                     // several match, the last one in GetFiles order is kept.
                     if (hexName.StartsWith("P174") && IsBatchSafe(hexName))
@@ -138,16 +138,14 @@ namespace Add_Reg_Key
                     break;
                 else if (result == 0)
                 {
-                    fullName = string.Copy(DeviceName.ToString());
+                    fullName = DeviceName.ToString();
 
                     if (fullName.StartsWith("USB Serial Port"))
                     {
-                        comName = ""; //Clear the string just set it
-
                         // Takes the whole name inside the brackets, from index 17, the fixed length
                         // of the "USB Serial Port (" prefix: "COM3" or "COM12". A name shorter than
                         // 17 characters throws.
-                        comName += fullName.Substring(17).Split(')')[0];
+                        comName = fullName.Substring(17).Split(')')[0];
 
                         // The port name is written into a batch file, so any name holding a
                         // command-line metacharacter is refused and left as "Not Detected".
@@ -178,8 +176,7 @@ namespace Add_Reg_Key
         public static int EnumerateDevices(uint DeviceIndex, string ClassName, System.Text.StringBuilder DeviceName)
         {
             uint requiredSize = 0;
-            Guid Empty_Ref = Guid.Empty;
-            Guid[] Guids = new Guid[1] { Empty_Ref };
+            Guid[] Guids = new Guid[1];
             IntPtr DeviceInfoSet;
             SP_DEVINFO_DATA DeviceInfoData = new SP_DEVINFO_DATA();
 
@@ -201,7 +198,7 @@ namespace Add_Reg_Key
             {
                 // The first call reported how many GUIDs the class has, so the call is repeated
                 // with an array of that size. Only Guids[0] is used afterwards.
-                Guids = new Guid[(int)requiredSize]; //Set GUID size to the returned requiredSize
+                Guids = new Guid[requiredSize]; //Set GUID size to the returned requiredSize
                 result = SetupDiClassGuidsFromNameA(ClassName, ref Guids[0], requiredSize, ref requiredSize);
                 //Returns one if our GUID[] was properly sized
 
