@@ -25,7 +25,7 @@ namespace Add_Reg_Key
 
 
         [DllImport("setupapi.dll", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
-        public static extern bool SetupDiClassGuidsFromNameA(string ClassN, ref Guid guids, uint ClassNameSize, ref uint ReqSize);
+        public static extern bool SetupDiClassGuidsFromNameA(string ClassName, ref Guid ClassGuidList, uint ClassGuidListSize, ref uint ReqSize);
 
         [DllImport("setupapi.dll", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         public static extern System.IntPtr SetupDiGetClassDevsA(ref Guid ClassGuid, uint Enumerator, System.IntPtr hwndParent, uint Flags);

@@ -53,18 +53,18 @@ static DEVICE_SET *FindSet(void *handle)
     return &sets[n - 1];
 }
 
-int SetupDiClassGuidsFromNameA(const char *ClassN, GUID *guids, unsigned int ClassNameSize, unsigned int *ReqSize)
+int SetupDiClassGuidsFromNameA(const char *ClassName, GUID *ClassGuidList, unsigned int ClassGuidListSize, unsigned int *ReqSize)
 {
-    if (strcasecmp(ClassN, "Ports") != 0)
+    if (strcasecmp(ClassName, "Ports") != 0)
     {
         *ReqSize = 0;
         return 1;
     }
 
     *ReqSize = 1;
-    if (ClassNameSize < 1)
+    if (ClassGuidListSize < 1)
         return 0;
-    *guids = PortsGuid;
+    *ClassGuidList = PortsGuid;
     return 1;
 }
 
